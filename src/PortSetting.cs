@@ -10,7 +10,7 @@ namespace Configurator
     {
         /// <summary>
         /// Reads the port name back from setting.dat in the working folder. On the first run the
-        /// file is created empty, and Deserialize throws on an empty stream.
+        /// file is created empty, and no name is returned.
         /// </summary>
         public static  string Load()
         {
@@ -20,7 +20,7 @@ namespace Configurator
             binFormat.Binder = new StringOnlyBinder();
             using (FileStream fs = new FileStream("setting.dat", FileMode.OpenOrCreate))
             {                
-                    Port.PortName = (string)binFormat.Deserialize(fs);                
+                    Port.PortName = fs.Length > 0 ? (string)binFormat.Deserialize(fs) : null;                
             }
             return Port.PortName;
         }
