@@ -1,5 +1,9 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -42,6 +46,109 @@ namespace Configurator
             PortSetting.Save("/dev/ttyS1");
             Assert.Equal("/dev/ttyS1", PortSetting.Load());
             File.Delete("setting.dat");
+        }
+
+        [Fact]
+        public void CheckProgrammVersionReportsOldOrMissingFirmware()
+        {
+            using (new Meter("--version 5"))
+                Assert.False(ESO211.CheckProgrammVersion());
+            using (new Meter("--version 4"))
+                Assert.True(ESO211.CheckProgrammVersion());
+            IK.port = new SerialPort(Path.Combine(Path.GetTempPath(), "ttyESO211-none"));
+            Assert.True(ESO211.CheckProgrammVersion());
+        }
+
+        [Fact]
+        public void PssOpensWithOwnPasswordOnlyAndPssCloseClosesIt()
+        {
+            using (new Meter("--password 1234"))
+            {
+                Passwdord.Passwd = 4321;
+                Assert.False(ESO211.PSS());
+                Passwdord.Passwd = 1234;
+                Assert.True(ESO211.PSS());
+                Assert.True(ESO211.PSSClose());
+                Assert.False(ESO211.PSSClose());
+            }
+        }
+
+        [Fact]
+        public void PpssOpensAndPpssCloseClosesExtendedSession()
+        {
+            using (new Meter())
+            {
+                Assert.True(ESO211.PPSS());
+                Assert.True(ESO211.PPSSClose());
+            }
+        }
+
+        [Fact]
+        public void IsSyncTimeSetsComputerTimeOnlyInSession()
+        {
+            using (Meter meter = new Meter("--password 1234"))
+            {
+                Assert.False(ESO211.isSyncTime(500));
+                Passwdord.Passwd = 1234;
+                Assert.True(ESO211.PSS());
+                Assert.True(ESO211.isSyncTime(500));
+                Assert.InRange((DateTime.Now - DateTime.Parse(meter.ReadLine())).TotalSeconds, 0, 5);
+            }
+        }
+
+        [Fact]
+        public void WriteSkipsNoiseAndRefusesBadCrc()
+        {
+            byte[] body = { 0x01, 0x05, 0x01 };
+            byte[] request = { 0x5A, 0x01, 0x05, 0x01, crc8.CRC8(body, body.Length) };
+            using (new Meter("--noise"))
+                Assert.Equal(0x05, ESO211.Write(request, 500)[17]);
+            using (new Meter("--corrupt"))
+                Assert.Null(ESO211.Write(request, 500));
+        }
+
+        [Fact]
+        public void AnswerTablesReadStatusByte()
+        {
+            Assert.Equal("Неверный код запроса", ESO211.CheckAnswer(0x02, true));
+            Assert.Equal("Неверный код запроса", ESO211.CheckAnswer(0x04, false));
+            Assert.Equal("", ESO211.CheckAnswer(0x0B, false));
+            Assert.True(ESO211.BoolAnswer(0x00));
+            Assert.False(ESO211.BoolAnswer(0x0A));
+        }
+    }
+
+    /// <summary>
+    /// Счетчик-заглушка stubs/meter.py на своем псевдотерминале; IK.port указывает на него, как в главном окне
+    /// </summary>
+    sealed class Meter : IDisposable
+    {
+        private readonly Process process;
+        private readonly string path = Path.Combine(Path.GetTempPath(), "ttyESO211-" + Guid.NewGuid().ToString("N"));
+
+        public Meter(string options = "")
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "meter.py")))
+                dir = Path.GetDirectoryName(dir);
+            ProcessStartInfo start = new ProcessStartInfo("python3", Path.Combine(dir, "stubs", "meter.py") + " " + path + " " + options);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            process = Process.Start(start);
+            Assert.Equal(path, ReadLine());
+            IK.port = new SerialPort(path);
+        }
+
+        public string ReadLine()
+        {
+            return process.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+            File.Delete(path);
         }
     }
 }
