@@ -43,8 +43,7 @@ static class Passwdord
                 IK.port.Open();
                 if (IK.port.IsOpen)
                 {                
-                    // Only the outgoing buffer is cleared; stale incoming bytes still in the
-                    // buffer are read together with the new reply.
+                    IK.port.DiscardInBuffer();
                     IK.port.DiscardOutBuffer();
                     IK.port.Write(_byte, 0, _byte.Length);                    
                     // The reply is collected after a fixed wait instead of by length, so a reply

@@ -108,6 +108,17 @@ namespace Configurator
         }
 
         [Fact]
+        public void LateReplyIsNotReadAsNextAnswer()
+        {
+            using (new Meter("--delay 400"))
+            {
+                Assert.False(ESO211.PPSS());
+                Thread.Sleep(200);
+                Assert.False(ESO211.PSSClose());
+            }
+        }
+
+        [Fact]
         public void AnswerTablesReadStatusByte()
         {
             Assert.Equal("Неверный код запроса", ESO211.CheckAnswer(0x02, true));
