@@ -49,6 +49,33 @@ namespace Configurator
         }
 
         [Fact]
+        public void MainWindowNeedsPortAndAsksPasswordAgainAfterRefusal()
+        {
+            File.Delete("setting.dat");
+            IK.port = null;
+            MainForm form = new MainForm();
+            form.Show();
+            form.comboPort.Text = " ";
+            Click(form, "Сохранить порт");
+            Click(form, "Версия ПО");
+            Assert.Equal("Порт не задан", form.labelStatus.Text);
+            using (new Meter("--password 1234"))
+            {
+                Passwdord.Passwd = 4321;
+                Click(form, "Открыть параметровую сессию");
+                Assert.Equal(0, Passwdord.Passwd);
+            }
+            form.Close();
+        }
+
+        private static void Click(Form form, string text)
+        {
+            foreach (Control control in form.Controls[0].Controls)
+                if (control.Text == text)
+                    ((Button)control).PerformClick();
+        }
+
+        [Fact]
         public void CheckProgrammVersionReportsOldOrMissingFirmware()
         {
             using (new Meter("--version 5"))
