@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the ESO211 meter (a device, not rebuilt): answers the program's requests on a
 pseudo-terminal whose slave end is linked at the path given on the command line."""
-import argparse, datetime, os, random, sys, time, tty
+import argparse, datetime, os, random, time, tty
 
 
 def crc8(data):
