@@ -47,7 +47,8 @@ static class Passwdord
                     IK.port.DiscardOutBuffer();
                     IK.port.Write(_byte, 0, _byte.Length);                    
                     // The reply is collected after a fixed wait instead of by length, so a reply
-                    // slower than sleeptime arrives incomplete and fails the checksum test.
+                    // still arriving once the loop below has emptied the buffer is incomplete and
+                    // fails the checksum test; bytes that arrive while it reads are kept.
                     Thread.Sleep(sleeptime);
                     byte responsebyte;
                     int lenght = IK.port.BytesToRead;
@@ -60,6 +61,8 @@ static class Passwdord
                             if (responsebyte == 0x5A && !startdata)
                                 startdata = true;
                             if (startdata){                            
+                                if (i == receivedMessage.Length)
+                                    Array.Resize(ref receivedMessage, i + 1 + IK.port.BytesToRead);
                                 receivedMessage[i] = responsebyte;
                                 i++;
                             }                        

@@ -28,6 +28,7 @@ def main():
     ap.add_argument("--delay", type=int, default=0)
     ap.add_argument("--noise", action="store_true")
     ap.add_argument("--corrupt", action="store_true")
+    ap.add_argument("--tail", type=int, default=0)
     args = ap.parse_args()
     master, slave = os.openpty()
     tty.setraw(slave)
@@ -51,7 +52,7 @@ def main():
             body = bytes([frame[1], len(reply) + 5, frame[3]]) + reply
             crc = crc8(body) ^ (0xFF if args.corrupt else 0)
             noise = bytes(random.randrange(0x5A) for _ in range(3)) if args.noise else b""
-            os.write(master, noise + b"\x5A" + body + bytes([crc]))
+            os.write(master, noise + b"\x5A" + body + bytes([crc]) + bytes(args.tail))
 
 
 def answer(frame, sessions, args):

@@ -130,6 +130,8 @@ namespace Configurator
             byte[] request = { 0x5A, 0x01, 0x05, 0x01, crc8.CRC8(body, body.Length) };
             using (new Meter("--noise"))
                 Assert.Equal(0x05, ESO211.Write(request, 500)[17]);
+            using (new Meter("--tail 20000"))
+                Assert.Equal(0x05, ESO211.Write(request, 500)[17]);
             using (new Meter("--corrupt"))
                 Assert.Null(ESO211.Write(request, 500));
         }
