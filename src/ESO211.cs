@@ -217,28 +217,28 @@ static class Passwdord
         public static bool isSyncTime(int timesleep)
         {
             bool status = false;
-            DateTime posledValue = DateTime.Now;
+            DateTime now = DateTime.Now;
            
-            int second = posledValue.Second;
+            int second = now.Second;
             // Each field is packed as BCD: 37 becomes 0x37 (3<<4 plus 7).
             second = ((second / 10) << 4) + (second % 10);
-            int minute = posledValue.Minute;
+            int minute = now.Minute;
             minute = ((minute / 10) << 4) + (minute % 10);
-            int hour = posledValue.Hour;
+            int hour = now.Hour;
             hour = ((hour / 10) << 4) + (hour % 10);
-            int day = posledValue.Day;
+            int day = now.Day;
             day = ((day / 10) << 4) + (day % 10);
-            int month = posledValue.Month;
+            int month = now.Month;
             month = ((month / 10) << 4) + (month % 10);
             // Two-digit year, so 2024 is sent as 0x24.
-            int godtime = Convert.ToInt16(posledValue.Date.ToString("%y"));
-            godtime = ((godtime / 10) << 4) + (godtime % 10);
+            int year = Convert.ToInt16(now.Date.ToString("%y"));
+            year = ((year / 10) << 4) + (year % 10);
             int dayOfWeek;
             // .NET counts Sunday as 0; the meter frame uses 1 for Monday through 7 for Sunday.
-            if(posledValue.DayOfWeek==0)
+            if(now.DayOfWeek==DayOfWeek.Sunday)
                 dayOfWeek = 7;
             else
-                dayOfWeek = (int)posledValue.DayOfWeek;
+                dayOfWeek = (int)now.DayOfWeek;
             byte[] _byteCRC = new byte[10] { 0x01, 0x0C, 0x22, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             _byteCRC[3] = (byte)second;
             _byteCRC[4] = (byte)minute;
@@ -246,7 +246,7 @@ static class Passwdord
             _byteCRC[6] = (byte)dayOfWeek;
             _byteCRC[7] = (byte)day;
             _byteCRC[8] = (byte)month;
-            _byteCRC[9] = (byte)godtime;
+            _byteCRC[9] = (byte)year;
             byte[] _byte = new byte[12] { 0x5A, 0x01, 0x0C, 0x22, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             _byte[4] = (byte)second;
             _byte[5] = (byte)minute;
@@ -254,7 +254,7 @@ static class Passwdord
             _byte[7] = (byte)dayOfWeek;
             _byte[8] = (byte)day;
             _byte[9] = (byte)month;
-            _byte[10] = (byte)godtime;
+            _byte[10] = (byte)year;
             _byte[11] = crc8.CRC8(_byteCRC, _byteCRC.Length);            
             byte[] responsebyte = Write(_byte, timesleep);
             if (responsebyte != null)
